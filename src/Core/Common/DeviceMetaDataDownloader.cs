@@ -67,6 +67,12 @@ namespace NorlaLia.Core.Common
             catch (Exception)
             {
             }
+
+            string updateServer = Environment.GetEnvironmentVariable("NORLALIA_UPDATE_SERVER");
+            if (!string.IsNullOrEmpty(updateServer))
+            {
+                _downloadAddress = new Uri(updateServer + _vid + "_" + _pid + ".json");
+            }
         }
         
         internal void Start()

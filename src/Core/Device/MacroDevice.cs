@@ -1,7 +1,7 @@
 using AWCC.Macro.Engine;
 using NorlaLia.Core.Common;
-using AWCC.FX.Core.Constant;
-using AWCC.FX.Core.Macro;
+using SOLRATRA.FX.Core.Constant;
+using SOLRATRA.FX.Core.Macro;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -50,7 +50,7 @@ namespace NorlaLia.Core.Device
 		public Result SetKeyActions(IList<ActionPerKey> actionsPerKey, bool isTemporal, int profileId)
 		{
 			_setKeyActionsQueuer.Invoke(new ActionPerKeyWithProfileId() { actionsPerKey = actionsPerKey, isTemporal = isTemporal, profileId = (KeyboardDevice.ProfileId)(byte)profileId });
-			return Result.SUCCESS;
+			return Result.Success;
 		}
 
 		public int GetCurrentMacroMode()
@@ -121,7 +121,7 @@ namespace NorlaLia.Core.Device
 						}
 						else if (keyAction.ActionType == ActionType.MACRO)
 						{
-							var macroAction = (AWCC.FX.Core.Macro.Macro)keyAction;
+							var macroAction = (SOLRATRA.FX.Core.Macro.Macro)keyAction;
 							if (macroAction.RepeatOption == RepeatOption.RunOnce)
 							{
 								macroMode = KeyboardDevice.MacroMode.Repeat;
@@ -199,7 +199,7 @@ namespace NorlaLia.Core.Device
 						}
 						else if (keyAction.ActionType == ActionType.MACRO)
 						{
-							macroEvents = ((AWCC.FX.Core.Macro.Macro)keyAction).Events;
+							macroEvents = ((SOLRATRA.FX.Core.Macro.Macro)keyAction).Events;
 						}
 						if (macroEvents != null)
 						{

@@ -1,6 +1,6 @@
-using AWCC.FX.Core.Constant;
-using AWCC.FX.Core.Macro;
-using AWCC.FX.Core.Profile;
+using SOLRATRA.FX.Core.Constant;
+using SOLRATRA.FX.Core.Macro;
+using SOLRATRA.FX.Core.Profile;
 using NorlaLia_Common;
 using System;
 using System.Collections.Generic;
@@ -12,6 +12,8 @@ using System.Threading.Tasks;
 
 namespace NorlaLia.Core.Device
 {
+	using Profile = SOLRATRA.FX.Core.Profile.Profile;
+
 	class ProfileDevice
 	{
 		Common.DeviceManager _deviceManager = null;
@@ -100,11 +102,11 @@ namespace NorlaLia.Core.Device
 				if (version >= 0x45)
 				{
 					maxNumOfProfiles = 3;
-					return Result.SUCCESS;
+					return Result.Success;
 				}
 			}
 			maxNumOfProfiles = 0;
-			return Result.FAILURE;
+			return Result.Failure;
 		}
 		public Result GetProfiles(out IList<Profile> profiles)
 		{
@@ -114,10 +116,10 @@ namespace NorlaLia.Core.Device
 				{
 					profiles = _profiles;
 				}
-				return Result.SUCCESS;
+				return Result.Success;
 			}
 			profiles = null;
-			return Result.FAILURE;
+			return Result.Failure;
 		}
 		public Result SaveProfile(Profile profile)
 		{
@@ -136,7 +138,7 @@ namespace NorlaLia.Core.Device
 							if (KeyboardDevice.SetProfileData(_deviceManager, (KeyboardDevice.ProfileId)(byte)(profile.ID + 1), profileData.ToByteArray()))
 								p.Name = profile.Name;
 							else
-								return Result.FAILURE;
+								return Result.Failure;
 						}
 					}
 					if (profile.Image != null)
@@ -153,7 +155,7 @@ namespace NorlaLia.Core.Device
 								if (KeyboardDevice.SetProfilePictureData(_deviceManager, (KeyboardDevice.ProfileId)(byte)(profile.ID + 1), profilePictureData.ToByteArray()))
 									p.Image = profile.Image;
 								else
-									return Result.FAILURE;
+									return Result.Failure;
 							}
 						}
 					}
@@ -182,10 +184,10 @@ namespace NorlaLia.Core.Device
 						_deviceManager.LightingDevice.SetColorsForMacroModes(profile.MacroModesColors, profile.ID + 1);
 					}
 
-					return Result.SUCCESS;
+					return Result.Success;
 				}
 			}
-			return Result.FAILURE;
+			return Result.Failure;
 		}
 
 		[StructLayout(LayoutKind.Sequential, Pack = 1, Size = 20 + 520)]

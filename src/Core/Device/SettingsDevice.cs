@@ -1,7 +1,7 @@
 using NorlaLia.Core.Common;
 using NorlaLia_Common;
-using AWCC.FX.Core.Constant;
-using AWCC.FX.Core.Macro;
+using SOLRATRA.FX.Core.Constant;
+using SOLRATRA.FX.Core.Macro;
 using AWCC.Macro.Engine.Classes;
 using Newtonsoft.Json;
 using System;
@@ -558,7 +558,7 @@ namespace NorlaLia.Core.Device
                 var actionPerKey = actionsPerKey.FirstOrDefault(k => k.KeyID == keyId);
                 if (actionPerKey != null)
                 {
-                    var actionPerMode = actionPerKey.ActionPerMode.FirstOrDefault(m => m.ModeID == _deviceManager.MacroModeProvider.CurrentMode && (m.Macro.ActionType == ActionType.Macro || m.Macro.ActionType == ActionType.MacroRed));
+                    var actionPerMode = actionPerKey.ActionPerMode.FirstOrDefault(m => m.ModeID == _deviceManager.MacroModeProvider.CurrentMode && (m.Macro.ActionType == ActionType.MACRO || m.Macro.ActionType == ActionType.MacroRed));
                     if (actionPerMode != null)
                     {
                         keyAction = actionPerMode.Macro;
