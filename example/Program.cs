@@ -138,7 +138,6 @@ device.MessageRecived("cmd:CheckForUpdate");
 waitFor("response:CheckForUpdateDone");
 step("cmd:UpdateFirmware");
 device.MessageRecived("cmd:UpdateFirmware");
-waitFor("response:UpdateFirmware:Update");
 waitFor("response:UpdateFirmware:UpdateDone");
 step("cmd:UpdateFirmwareDone");
 device.MessageRecived("cmd:UpdateFirmwareDone");

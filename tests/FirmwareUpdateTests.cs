@@ -42,6 +42,10 @@ namespace NorlaLia.Tests
                 connection.Received.Where(m => m.StartsWith("response:UpdateFirmware:") && !m.Contains("FileDownloadProgress")).Select(m => m.Substring("response:UpdateFirmware:".Length)));
             Assert.Contains("response:UpdateFirmware:FileDownloadProgress:100", connection.Received);
 
+            // Marked for the update, the device stays connected while its interface leaves.
+            connection.Repository.InterfaceRemoved(connection.Keyboard.InterfaceName);
+            Assert.True(connection.Device.IsConnected);
+
             connection.Device.MessageRecived("cmd:UpdateFirmwareDone");
 
             Assert.Equal(new[] { "Disconnected", "cmd:DeviceDisconnected", "Connected", "cmd:DeviceConnected" }, connection.Received[^4..]);

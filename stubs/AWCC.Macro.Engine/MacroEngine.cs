@@ -24,7 +24,7 @@ namespace AWCC.Macro.Engine.Classes
             KeyAction keyAction = _callback(hidData, Stopwatch.GetTimestamp(), out ushort makeCode, out ushort flags, out _, out _, out _);
             if (keyAction != null)
             {
-                Console.WriteLine("engine: plays " + keyAction.ActionType + " of key " + makeCode + ((flags & 0x01) == 0 ? " (press)" : " (release)") + ": " + string.Join(", ", keyAction.Events));
+                Console.WriteLine((flags & 0x01) == 0 ? "engine: plays the " + keyAction.ActionType + " of key " + makeCode + ": " + string.Join(", ", keyAction.Events) : "engine: key " + makeCode + " released");
             }
             return keyAction;
         }

@@ -23,6 +23,7 @@ namespace NorlaLia.Core.Device
 
         public static void Initialize()
         {
+            // Nothing to prepare: each update runs in a process of its own.
         }
 
         public static bool StartUpdater(string updaterFileName, string workingFolder, KeyboardType keyboardType, string interfaceName)
