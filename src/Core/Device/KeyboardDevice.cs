@@ -200,9 +200,7 @@ namespace NorlaLia.Core.Device
 
         private static bool send(DeviceManager deviceManager, Command command, IEnumerable<byte> data, out byte[] reply)
         {
-            byte[] report = new byte[HidHelper.ReportSize];
-            report[0] = (byte)command;
-            data.ToArray().CopyTo(report, 1);
+            byte[] report = new[] { (byte)command }.Concat(data).ToArray();
             HidHelper hidHelper = deviceManager.HidHelper;
             if (hidHelper != null && hidHelper.Exchange(report, out reply) && reply[0] == 0)
             {
