@@ -42,7 +42,7 @@ namespace NorlaLia.Core.Device
 							_profiles.Add(new Profile(1));
 							_profiles.Add(new Profile(2));
 
-							for (int i = 2; i <= 3; i++)
+							for (int i = 1; i <= 3; i++)
 							{
 								byte[] buffer;
 								if (KeyboardDevice.GetProfileData(_deviceManager, (KeyboardDevice.ProfileId)(byte)i, out buffer))
@@ -59,7 +59,7 @@ namespace NorlaLia.Core.Device
 									}
 								}
 							}
-							for (int i = 2; i <= 3; i++)
+							for (int i = 1; i <= 3; i++)
 							{
 								byte[] buffer;
 								if (KeyboardDevice.GetProfilePictureData(_deviceManager, (KeyboardDevice.ProfileId)(byte)i, out buffer))
