@@ -28,7 +28,7 @@ void waitFor(string message)
     }
 }
 
-// J1: registration
+// Registration
 DeviceRegisterInfo registerInfo = new DeviceRegisterInfo();
 Console.WriteLine($"host: registers {registerInfo.Description}, model {registerInfo.Model}, VID {registerInfo.VID}, PID {registerInfo.PID}, {(DeviceType)registerInfo.DeviceType}, " +
     $"interfaces {(SupportedInterfaces)registerInfo.SupportedInterfaces}, layout {(KeyboardLayout)registerInfo.SupportedKeyboardLayout}, id {registerInfo.Id}");
@@ -39,7 +39,7 @@ ushort productId = Convert.ToUInt16(registerInfo.PID, 16);
 using UpdateServer updateServer = new UpdateServer(vendorId, productId, "1020");
 Environment.SetEnvironmentVariable("NORLALIA_UPDATE_SERVER", updateServer.BaseAddress);
 
-// J2: connection
+// Connection
 DeviceRepository repository = new DeviceRepository();
 repository.DeviceAdded += added =>
 {
@@ -58,7 +58,7 @@ repository.DeviceAdded += added =>
 Keyboard keyboard = new Keyboard(vendorId, productId);
 IDeviceManager2 device = repository.InterfaceArrived(keyboard.InterfaceName);
 
-// J3: lighting layout
+// Lighting layout
 step("lighting layout");
 device.LightingManager.GetLeds(out IList<Led> leds);
 device.LightingManager.GetGroups(out IList<Group> groups);
@@ -69,7 +69,7 @@ Console.WriteLine("host: groups " + string.Join(", ", groups.Select(g => g.Descr
 Console.WriteLine("host: effects " + capabilities.SupportedEffects + ", tempos " + string.Join(" ", capabilities.Tempo.Values) + ", brightness " + capabilities.Brightness.Min + "-" + capabilities.Brightness.Max);
 Console.WriteLine("host: predefined animations " + string.Join(", ", animations.Select(a => a.ID + " " + a.Name)));
 
-// J4: lighting play
+// Lighting play
 step("plays the predefined animation '" + animations[1].Name + "' customized: fast, green, brightness 80");
 PredefinedAnimation breathing = animations[1];
 breathing.Tempo = 50;
@@ -86,7 +86,7 @@ Console.WriteLine("host: " + device.LightingManager.SetGlobalBrightnessLevel(50)
 step("global brightness 0");
 Console.WriteLine("host: " + device.LightingManager.SetGlobalBrightnessLevel(0));
 
-// J5: settings
+// Settings
 step("settings: game mode on with left Shift locked, polling rate index 2, sleep timer index 1");
 device.SettingsManager.UpdateSettings(new Dictionary<string, string> { { "GameMode", "true" }, { "LockLeftShiftKey", "true" }, { "PollingRateDelay", "true" }, { "PollingRateDelaySelectedIndex", "2" }, { "SleepTimer", "true" }, { "SleepTimerSelectedIndex", "1" } });
 step("settings: standard key grouping off");
@@ -95,12 +95,12 @@ Thread.Sleep(300);
 device.LightingManager.GetLeds(out leds);
 Console.WriteLine("host: LEDs now " + string.Join(", ", leds.Select(l => l.ID + " " + l.Description)));
 
-// J6: messages
+// Messages
 step("cmd:IsStandardKeyGroupingChanged:true, cmd:GetCurrentFirmwareVersion");
 device.MessageRecived("cmd:IsStandardKeyGroupingChanged:true");
 device.MessageRecived("cmd:GetCurrentFirmwareVersion");
 
-// J7: macros
+// Macros
 step("macros for mode 0: M1 a keystroke Shift+A with a delay of 100 ms, M2 a recorded macro, repeated twice");
 Keystroke keystroke = new Keystroke { RepeatOption = RepeatOption.RunOnce, Delay = 100, Events = new List<MacroEvent> { new KeyboardEvent(Guid.Empty, 0xA0, 0, 0, 0, 0, "Left Shift"), new KeyboardEvent(Guid.Empty, 0x41, 0, 0, 0, 0, "A") } };
 Macro macro = new Macro { RepeatOption = RepeatOption.Repeat, MaxRepeatCount = 2, Events = new List<MacroEvent> { new KeyboardEvent(Guid.Empty, 0x48, 0, 0, 0, 0, "H"), new KeyboardEvent(Guid.Empty, 0x48, 0, 0, 1, 0, "H"), new TimeSpanEvent(Guid.Empty, 50), new KeyboardEvent(Guid.Empty, 0x49, 0, 0, 0, 0, "I"), new KeyboardEvent(Guid.Empty, 0x49, 0, 0, 1, 0, "I") } };
@@ -112,7 +112,7 @@ device.MacroManager.SetKeyActions(new List<ActionPerKey>
 Thread.Sleep(300);
 Console.WriteLine("host: macro mode " + device.MacroModeProvider.CurrentMode + " of " + device.MacroModeProvider.MacroModesCount);
 
-// J8: the keyboard's own keys
+// The keyboard's own keys
 step("the keyboard's M2 key");
 keyboard.Press(Keyboard.Key.M2);
 step("the keyboard's MacroMode key");
@@ -124,15 +124,15 @@ keyboard.Press(Keyboard.Key.Alien);
 step("the keyboard's ProfileSwitch key");
 keyboard.Press(Keyboard.Key.ProfileSwitch);
 
-// J10: profiles
+// Profiles
 step("profiles");
 Console.WriteLine("host: GetProfiles " + device.ProfileManager.GetProfiles(out _) + ", GetMaxNumberOfProfiles " + device.ProfileManager.GetMaxNumberOfProfiles(out _));
 
-// J6: reset
+// Reset
 step("cmd:ResetDevice");
 device.MessageRecived("cmd:ResetDevice");
 
-// J9: firmware update
+// Firmware update
 step("cmd:CheckForUpdate");
 device.MessageRecived("cmd:CheckForUpdate");
 waitFor("response:CheckForUpdateDone");
@@ -142,7 +142,7 @@ waitFor("response:UpdateFirmware:UpdateDone");
 step("cmd:UpdateFirmwareDone");
 device.MessageRecived("cmd:UpdateFirmwareDone");
 
-// J2: the keyboard leaves
+// The keyboard leaves
 step("the keyboard leaves");
 repository.InterfaceRemoved(keyboard.InterfaceName);
 device.Release();
