@@ -37,7 +37,7 @@ namespace NorlaLia.Core.Device
 
         public Result SetColorsForMacroModes(uint[] newColors, int profileId)
         {
-            _deviceManager.SynchronizedTaskFactory.StartNew(() => KeyboardDevice.SetMacroModeColors(_deviceManager, (KeyboardDevice.ProfileId)(byte)profileId, newColors));
+            _deviceManager.SynchronizedTaskFactory.StartNew(() => KeyboardDevice.SetMacroModeColors(_deviceManager, (KeyboardDevice.ProfileId)profileId, newColors));
             return Result.Success;
         }
 
@@ -65,7 +65,7 @@ namespace NorlaLia.Core.Device
                     }
                     foreach (int led in sequence.LEDs)
                     {
-                        KeyboardDevice.SetLedAnimation(_deviceManager, (KeyboardDevice.ProfileId)(byte)profileId, (byte)led, brightness, sequence.IsLooped, actions);
+                        KeyboardDevice.SetLedAnimation(_deviceManager, (KeyboardDevice.ProfileId)profileId, (byte)led, brightness, sequence.IsLooped, actions);
                     }
                 }
             });

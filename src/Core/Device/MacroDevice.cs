@@ -49,7 +49,7 @@ namespace NorlaLia.Core.Device
 
 		public Result SetKeyActions(IList<ActionPerKey> actionsPerKey, bool isTemporal, int profileId)
 		{
-			_setKeyActionsQueuer.Invoke(new ActionPerKeyWithProfileId() { actionsPerKey = actionsPerKey, isTemporal = isTemporal, profileId = (KeyboardDevice.ProfileId)(byte)profileId });
+			_setKeyActionsQueuer.Invoke(new ActionPerKeyWithProfileId() { actionsPerKey = actionsPerKey, isTemporal = isTemporal, profileId = (KeyboardDevice.ProfileId)profileId });
 			return Result.Success;
 		}
 
@@ -262,7 +262,7 @@ namespace NorlaLia.Core.Device
 			if (KeyboardDevice.GetStatus(_deviceManager, out profileId, out keyMode, out languageMode, out welcomeMode, out lockKeyStatus, out reportRate))
 			{
 				if (((int)keyMode) != (modeID + 1))
-					KeyboardDevice.SetStatus(_deviceManager, profileId, (KeyboardDevice.KeyMode)(byte)(modeID + 1), languageMode, welcomeMode, lockKeyStatus, reportRate);
+					KeyboardDevice.SetStatus(_deviceManager, profileId, (KeyboardDevice.KeyMode)(modeID + 1), languageMode, welcomeMode, lockKeyStatus, reportRate);
 			}
 		}
 

@@ -45,7 +45,7 @@ namespace NorlaLia.Core.Device
 							for (int i = 1; i <= 3; i++)
 							{
 								byte[] buffer;
-								if (KeyboardDevice.GetProfileData(_deviceManager, (KeyboardDevice.ProfileId)(byte)i, out buffer))
+								if (KeyboardDevice.GetProfileData(_deviceManager, (KeyboardDevice.ProfileId)i, out buffer))
 								{
 									try
 									{
@@ -62,7 +62,7 @@ namespace NorlaLia.Core.Device
 							for (int i = 1; i <= 3; i++)
 							{
 								byte[] buffer;
-								if (KeyboardDevice.GetProfilePictureData(_deviceManager, (KeyboardDevice.ProfileId)(byte)i, out buffer))
+								if (KeyboardDevice.GetProfilePictureData(_deviceManager, (KeyboardDevice.ProfileId)i, out buffer))
 								{
 									try
 									{
@@ -135,7 +135,7 @@ namespace NorlaLia.Core.Device
 							ProfileData profileData = new ProfileData();
 							profileData._magic = "intrepid";
 							profileData._name = profile.Name;
-							if (KeyboardDevice.SetProfileData(_deviceManager, (KeyboardDevice.ProfileId)(byte)(profile.ID + 1), profileData.ToByteArray()))
+							if (KeyboardDevice.SetProfileData(_deviceManager, (KeyboardDevice.ProfileId)(profile.ID + 1), profileData.ToByteArray()))
 								p.Name = profile.Name;
 							else
 								return Result.Failure;
@@ -149,10 +149,10 @@ namespace NorlaLia.Core.Device
 							{
 								ProfilePictureData profilePictureData = new ProfilePictureData();
 								profilePictureData._magic = "intrepid";
-								profilePictureData._dataSize = (int)profile.Image.Length;
+								profilePictureData._dataSize = profile.Image.Length;
 								profilePictureData._data = new byte[516];
 								System.Array.Copy(profile.Image, profilePictureData._data, profile.Image.Length);
-								if (KeyboardDevice.SetProfilePictureData(_deviceManager, (KeyboardDevice.ProfileId)(byte)(profile.ID + 1), profilePictureData.ToByteArray()))
+								if (KeyboardDevice.SetProfilePictureData(_deviceManager, (KeyboardDevice.ProfileId)(profile.ID + 1), profilePictureData.ToByteArray()))
 									p.Image = profile.Image;
 								else
 									return Result.Failure;
@@ -175,7 +175,7 @@ namespace NorlaLia.Core.Device
 					if (profile.MacroProfile != null)
 					{
 						_deviceManager.MacroDevice.SetKeyActions(
-							(profile.MacroProfile.KeyActions == null ? ((System.Collections.Generic.IList<ActionPerKey>)new List<ActionPerKey>()) : profile.MacroProfile.KeyActions),
+							profile.MacroProfile.KeyActions ?? new List<ActionPerKey>(),
 							false, profile.ID + 1);
 					}
 

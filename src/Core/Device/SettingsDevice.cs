@@ -209,7 +209,7 @@ namespace NorlaLia.Core.Device
                             {
                                 if (_settings.TryGetValue("PollingRateDelaySelectedIndex", out var pollingRateDelaySelectedIndex))
                                 {
-                                    reportRate = (KeyboardDevice.ReportRate)((byte)((int)pollingRateDelaySelectedIndex + 1));
+                                    reportRate = (KeyboardDevice.ReportRate)((int)pollingRateDelaySelectedIndex + 1);
                                 }
                             }
                         }
@@ -232,7 +232,7 @@ namespace NorlaLia.Core.Device
                             {
                                 if (_settings.TryGetValue("SleepTimerSelectedIndex", out var sleepTimerSelectedIndex))
                                 {
-                                    sleepTimer = (KeyboardDevice.SleepTimer)((byte)((int)sleepTimerSelectedIndex + 1));
+                                    sleepTimer = (KeyboardDevice.SleepTimer)((int)sleepTimerSelectedIndex + 1);
                                 }
                             }
                         }
@@ -262,9 +262,9 @@ namespace NorlaLia.Core.Device
                             currentToggleKeyboardLighting = false;
 
                         if ((bool)currentToggleKeyboardLighting)
-                            normalKeyData.Add(new KeyboardDevice.NormalKeyData(KeyboardDevice.NormlKeyAddress.AlienHeadKey, KeyboardDevice.NormalKeyFunction.Normal, (ushort)0xB5));
+                            normalKeyData.Add(new KeyboardDevice.NormalKeyData(KeyboardDevice.NormlKeyAddress.AlienHeadKey, KeyboardDevice.NormalKeyFunction.Normal, 0xB5));
                         else
-                            normalKeyData.Add(new KeyboardDevice.NormalKeyData(KeyboardDevice.NormlKeyAddress.AlienHeadKey, KeyboardDevice.NormalKeyFunction.Disbale, (ushort)0xB5));
+                            normalKeyData.Add(new KeyboardDevice.NormalKeyData(KeyboardDevice.NormlKeyAddress.AlienHeadKey, KeyboardDevice.NormalKeyFunction.Disbale, 0xB5));
                     }
                 }
                 else if (keyValue.Key == "GameMode" || keyValue.Key == "LockWinKey" || keyValue.Key == "LockLeftShiftKey" || keyValue.Key == "LockTabKey" || keyValue.Key == "LockAltKey" || keyValue.Key == "LockApplicationKey")
@@ -280,57 +280,57 @@ namespace NorlaLia.Core.Device
                             if (_settings.TryGetValue("LockWinKey", out object lockWinKey))
                             {
                                 if ((bool)lockWinKey)
-                                    normalKeyData.Add(new KeyboardDevice.NormalKeyData(KeyboardDevice.NormlKeyAddress.WinKey, KeyboardDevice.NormalKeyFunction.Disbale, (ushort)0xE3));
+                                    normalKeyData.Add(new KeyboardDevice.NormalKeyData(KeyboardDevice.NormlKeyAddress.WinKey, KeyboardDevice.NormalKeyFunction.Disbale, 0xE3));
                                 else
-                                    normalKeyData.Add(new KeyboardDevice.NormalKeyData(KeyboardDevice.NormlKeyAddress.WinKey, KeyboardDevice.NormalKeyFunction.Normal, (ushort)0xE3));
+                                    normalKeyData.Add(new KeyboardDevice.NormalKeyData(KeyboardDevice.NormlKeyAddress.WinKey, KeyboardDevice.NormalKeyFunction.Normal, 0xE3));
                             }
 
                             if (_settings.TryGetValue("LockLeftShiftKey", out object lockLeftShiftKey))
                             {
                                 if ((bool)lockLeftShiftKey)
-                                    normalKeyData.Add(new KeyboardDevice.NormalKeyData(KeyboardDevice.NormlKeyAddress.LeftShiftKey, KeyboardDevice.NormalKeyFunction.Disbale, (ushort)0xE1));
+                                    normalKeyData.Add(new KeyboardDevice.NormalKeyData(KeyboardDevice.NormlKeyAddress.LeftShiftKey, KeyboardDevice.NormalKeyFunction.Disbale, 0xE1));
                                 else
-                                    normalKeyData.Add(new KeyboardDevice.NormalKeyData(KeyboardDevice.NormlKeyAddress.LeftShiftKey, KeyboardDevice.NormalKeyFunction.Normal, (ushort)0xE1));
+                                    normalKeyData.Add(new KeyboardDevice.NormalKeyData(KeyboardDevice.NormlKeyAddress.LeftShiftKey, KeyboardDevice.NormalKeyFunction.Normal, 0xE1));
                             }
 
                             if (_settings.TryGetValue("LockTabKey", out object lockTabKey))
                             {
                                 if ((bool)lockTabKey)
-                                    normalKeyData.Add(new KeyboardDevice.NormalKeyData(KeyboardDevice.NormlKeyAddress.TabKey, KeyboardDevice.NormalKeyFunction.Disbale, (ushort)0x2B));
+                                    normalKeyData.Add(new KeyboardDevice.NormalKeyData(KeyboardDevice.NormlKeyAddress.TabKey, KeyboardDevice.NormalKeyFunction.Disbale, 0x2B));
                                 else
-                                    normalKeyData.Add(new KeyboardDevice.NormalKeyData(KeyboardDevice.NormlKeyAddress.TabKey, KeyboardDevice.NormalKeyFunction.Normal, (ushort)0x2B));
+                                    normalKeyData.Add(new KeyboardDevice.NormalKeyData(KeyboardDevice.NormlKeyAddress.TabKey, KeyboardDevice.NormalKeyFunction.Normal, 0x2B));
                             }
 
                             if (_settings.TryGetValue("LockAltKey", out object lockAltKey))
                             {
                                 if ((bool)lockAltKey)
                                 {
-                                    normalKeyData.Add(new KeyboardDevice.NormalKeyData(KeyboardDevice.NormlKeyAddress.LeftAltKey, KeyboardDevice.NormalKeyFunction.Disbale, (ushort)0xE2));
-                                    normalKeyData.Add(new KeyboardDevice.NormalKeyData(KeyboardDevice.NormlKeyAddress.RightAltKey, KeyboardDevice.NormalKeyFunction.Disbale, (ushort)0xE6));
+                                    normalKeyData.Add(new KeyboardDevice.NormalKeyData(KeyboardDevice.NormlKeyAddress.LeftAltKey, KeyboardDevice.NormalKeyFunction.Disbale, 0xE2));
+                                    normalKeyData.Add(new KeyboardDevice.NormalKeyData(KeyboardDevice.NormlKeyAddress.RightAltKey, KeyboardDevice.NormalKeyFunction.Disbale, 0xE6));
                                 }
                                 else
                                 {
-                                    normalKeyData.Add(new KeyboardDevice.NormalKeyData(KeyboardDevice.NormlKeyAddress.LeftAltKey, KeyboardDevice.NormalKeyFunction.Normal, (ushort)0xE2));
-                                    normalKeyData.Add(new KeyboardDevice.NormalKeyData(KeyboardDevice.NormlKeyAddress.RightAltKey, KeyboardDevice.NormalKeyFunction.Normal, (ushort)0xE6));
+                                    normalKeyData.Add(new KeyboardDevice.NormalKeyData(KeyboardDevice.NormlKeyAddress.LeftAltKey, KeyboardDevice.NormalKeyFunction.Normal, 0xE2));
+                                    normalKeyData.Add(new KeyboardDevice.NormalKeyData(KeyboardDevice.NormlKeyAddress.RightAltKey, KeyboardDevice.NormalKeyFunction.Normal, 0xE6));
                                 }
                             }
 
                             if (_settings.TryGetValue("LockApplicationKey", out object lockApplicationKey))
                             {
                                 if ((bool)lockApplicationKey)
-                                    normalKeyData.Add(new KeyboardDevice.NormalKeyData(KeyboardDevice.NormlKeyAddress.ApplicationKey, KeyboardDevice.NormalKeyFunction.Disbale, (ushort)0x76));
+                                    normalKeyData.Add(new KeyboardDevice.NormalKeyData(KeyboardDevice.NormlKeyAddress.ApplicationKey, KeyboardDevice.NormalKeyFunction.Disbale, 0x76));
                                 else
-                                    normalKeyData.Add(new KeyboardDevice.NormalKeyData(KeyboardDevice.NormlKeyAddress.ApplicationKey, KeyboardDevice.NormalKeyFunction.Normal, (ushort)0x76));
+                                    normalKeyData.Add(new KeyboardDevice.NormalKeyData(KeyboardDevice.NormlKeyAddress.ApplicationKey, KeyboardDevice.NormalKeyFunction.Normal, 0x76));
                             }
                         }
                         else
                         {
-                            normalKeyData.Add(new KeyboardDevice.NormalKeyData(KeyboardDevice.NormlKeyAddress.WinKey, KeyboardDevice.NormalKeyFunction.Normal, (ushort)0xE3));
-                            normalKeyData.Add(new KeyboardDevice.NormalKeyData(KeyboardDevice.NormlKeyAddress.LeftShiftKey, KeyboardDevice.NormalKeyFunction.Normal, (ushort)0xE1));
-                            normalKeyData.Add(new KeyboardDevice.NormalKeyData(KeyboardDevice.NormlKeyAddress.TabKey, KeyboardDevice.NormalKeyFunction.Normal, (ushort)0x2B));
-                            normalKeyData.Add(new KeyboardDevice.NormalKeyData(KeyboardDevice.NormlKeyAddress.LeftAltKey, KeyboardDevice.NormalKeyFunction.Normal, (ushort)0xE2));
-                            normalKeyData.Add(new KeyboardDevice.NormalKeyData(KeyboardDevice.NormlKeyAddress.RightAltKey, KeyboardDevice.NormalKeyFunction.Normal, (ushort)0xE6));
-                            normalKeyData.Add(new KeyboardDevice.NormalKeyData(KeyboardDevice.NormlKeyAddress.ApplicationKey, KeyboardDevice.NormalKeyFunction.Normal, (ushort)0x76));
+                            normalKeyData.Add(new KeyboardDevice.NormalKeyData(KeyboardDevice.NormlKeyAddress.WinKey, KeyboardDevice.NormalKeyFunction.Normal, 0xE3));
+                            normalKeyData.Add(new KeyboardDevice.NormalKeyData(KeyboardDevice.NormlKeyAddress.LeftShiftKey, KeyboardDevice.NormalKeyFunction.Normal, 0xE1));
+                            normalKeyData.Add(new KeyboardDevice.NormalKeyData(KeyboardDevice.NormlKeyAddress.TabKey, KeyboardDevice.NormalKeyFunction.Normal, 0x2B));
+                            normalKeyData.Add(new KeyboardDevice.NormalKeyData(KeyboardDevice.NormlKeyAddress.LeftAltKey, KeyboardDevice.NormalKeyFunction.Normal, 0xE2));
+                            normalKeyData.Add(new KeyboardDevice.NormalKeyData(KeyboardDevice.NormlKeyAddress.RightAltKey, KeyboardDevice.NormalKeyFunction.Normal, 0xE6));
+                            normalKeyData.Add(new KeyboardDevice.NormalKeyData(KeyboardDevice.NormlKeyAddress.ApplicationKey, KeyboardDevice.NormalKeyFunction.Normal, 0x76));
                         }
                     }
                 }
