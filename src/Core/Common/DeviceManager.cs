@@ -112,9 +112,7 @@ namespace NorlaLia.Core.Common
         
         public Result Initialize()
         {
-            Result result = Result.Success;
-
-            return result;
+            return Result.Success;
         }
 
         public Result Release()

@@ -576,8 +576,7 @@ namespace NorlaLia.Core.Device
                 var commands = message.Split(':');
                 if (commands.Length == 3)
                 {
-                    bool isStandardKeyGrouping = (commands[2].ToLower() == "true") ? true : false;
-                    IsStandardKeyGrouping = isStandardKeyGrouping;
+                    IsStandardKeyGrouping = commands[2].ToLower() == "true";
                 }
             }
             else if (message == "cmd:GetCurrentFirmwareVersion")
