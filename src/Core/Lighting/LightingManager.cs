@@ -381,9 +381,9 @@ namespace NorlaLia.Core.Lighting
                 PlayCustomizedPredifinedAnimation(_lastPredefinedAnimation);
             }
 
-            bool turnOffDevice = _globalBrightnessLevel != 0;
+            bool turnOnDevice = _globalBrightnessLevel != 0;
 
-            if (turnOffDevice)
+            if (turnOnDevice)
             {
                 if (_deviceManager.IsConnected)
                 {
